@@ -4,8 +4,6 @@ using Altiris.Common;
 using Altiris.NS;
 using Altiris.NS.Logging;
 using Altiris.NS.ContextManagement;
-using Altiris.NS.Core.Resources;
-using Altiris.NS.Core.Registry;
 using Microsoft.AnalysisServices;
 using System.Windows;
 using System.Xml;

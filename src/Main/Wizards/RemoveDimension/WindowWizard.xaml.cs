@@ -181,6 +181,11 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility.Wizards.RemoveDimension
             btnCancel.IsEnabled = (CancelState == 1);
         }
 
+        public void SetBtnPreviousNextCancel(bool PreviousState, bool NextState, bool CancelState)
+        {
+            SetBtnPreviousNextCancel(PreviousState ? 1 : 0, NextState ? 1 : 0, CancelState ? 1 : 0);
+        }
+
         public void GotoFirstPage()
         {
             _pageCube = null;
