@@ -2,7 +2,6 @@
 // The utility loads it by the name in the CMDB's Class row and calls these members by reflection.
 // Its maps are data: DependencyMap.xml and CubesMap.xml in the application's folder.
 using System;
-using System.Data;
 using System.IO;
 using Altiris.NS.ContextManagement;
 using Microsoft.AnalysisServices.AdomdClient;
