@@ -182,11 +182,13 @@ namespace SqlServerStandIn
         {
             // CROSS APPLY x.nodes('path') AS alias(column): alias.column is the node
             Dictionary<string, string> nodeColumns = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<int, int> nodesCalls = new Dictionary<int, int>();
             for (int i = 0; i + 1 < t.Count; i++)
             {
                 int n = NodesCall(t, i);
                 if (n >= 0)
                 {
+                    nodesCalls[i] = n;
                     nodeColumns[t[n + 5].Identifier] = t[n + 7].Identifier;
                 }
             }
@@ -216,9 +218,8 @@ namespace SqlServerStandIn
                 {
                     k += 2;
                 }
-                else if (token.Is("CROSS") && next != null && next.Is("APPLY") && NodesCall(t, k + 1) >= 0)
+                else if (token.Is("CROSS") && nodesCalls.TryGetValue(k + 1, out int n))
                 {
-                    int n = NodesCall(t, k + 1);
                     output.Add("CROSS JOIN json_each(xml_nodes(" + Translate(t.GetRange(k + 2, n - k - 3)) + ", " + t[n + 2].Text + ")) AS " + t[n + 5].Text);
                     k = n + 9;
                 }
