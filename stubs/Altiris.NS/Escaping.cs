@@ -1,14 +1,10 @@
 // Stand-in for the Symantec Management Platform's Altiris.Common.Escaping (the host program's API, not served).
-using System.Text;
-using System.Xml;
-
 namespace Altiris.Common
 {
     public enum EscapeFor
     {
         SqlFieldName,
-        HtmlAttribute,
-        Xml
+        HtmlAttribute
     }
 
     public static class Escaping
@@ -25,19 +21,8 @@ namespace Altiris.Common
                 case EscapeFor.SqlFieldName:
                     // the name goes between quotes in the SQL that follows
                     return value.Replace("'", "''");
-                case EscapeFor.HtmlAttribute:
-                    return value.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&#39;");
                 default:
-                    // a whole document: the markup stays, characters that XML can't hold go
-                    StringBuilder sb = new StringBuilder(value.Length);
-                    foreach (char c in value)
-                    {
-                        if (XmlConvert.IsXmlChar(c) || char.IsSurrogate(c))
-                        {
-                            sb.Append(c);
-                        }
-                    }
-                    return sb.ToString();
+                    return value.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&#39;");
             }
         }
     }

@@ -9,7 +9,6 @@ using Microsoft.Win32;
 using Microsoft.AnalysisServices.AdomdClient;
 using System.Xml;
 using Altiris.NS.Security;
-using Altiris.Common;
 
 
 namespace JaldeVex.ITAnalytics.CubeExtensionUtility
@@ -191,7 +190,7 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
 
                     foreach (DataRow row in XmlaDataView.Tables[0].Rows)
                     {
-                        objXML.LoadXml(Escaping.Escape(row[0].ToString().Replace(" xmlns=\"http://schemas.microsoft.com/analysisservices/2003/engine\"", ""), EscapeFor.Xml));
+                        objXML.LoadXml(row[0].ToString().Replace(" xmlns=\"http://schemas.microsoft.com/analysisservices/2003/engine\"", ""));
                     }
                     cnn.Close();
                 }
