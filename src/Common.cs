@@ -400,7 +400,7 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
                         if(node.SelectNodes("./Dimensions/Dimension[CubeDimensionID = '" + strCubeDimensionID + "']/Attributes/Attribute[Type = 'Granularity']").Count == 0)
                         {
                             // we don't have a granularity node to pull from...
-                            break;
+                            continue;
                         }
                         
                         string strGranularityColumnID = node.SelectSingleNode("./Dimensions/Dimension[CubeDimensionID = '" + strCubeDimensionID + "']/Attributes/Attribute[Type = 'Granularity']/KeyColumns/KeyColumn/Source/ColumnID").InnerText;

@@ -33,6 +33,7 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility.Tests
 
             XmlDocument cube = Jobs.Definition("CubeID", "Computer Inventory");
             Assert.NotNull(cube.SelectSingleNode("/Cube/Dimensions/Dimension[ID='Serial Number'][DimensionID='Serial Number']"));
+            // the sample cube's first measure group has no Computer granularity: the next one still gets the dimension
             Assert.NotNull(cube.SelectSingleNode("/Cube/MeasureGroups/MeasureGroup/Dimensions/Dimension[CubeDimensionID='Serial Number']"
                 + "/Attributes/Attribute[Type='Granularity']/KeyColumns/KeyColumn/Source[TableID='vComputerInventory'][ColumnID='ResourceGuid']"));
             Assert.NotNull(Jobs.Table(Jobs.Definition("DataSourceViewID", "User Defined"), "Inv_Serial_Number"));
