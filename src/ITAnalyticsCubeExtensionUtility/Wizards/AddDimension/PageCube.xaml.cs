@@ -32,9 +32,9 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility.Wizards.AddDimension
                 this.PopulateCubesComboBox();
             }
 
-            // Enable the NEXT
-            this.thisWizard.SetBtnPreviousNextCancel(0, 1, 1);
-            ddlCube.IsEnabled = true;
+            // Enable the NEXT when there are cubes to choose from
+            this.thisWizard.SetBtnPreviousNextCancel(0, ddlCube.Items.Count > 0 ? 1 : 0, 1);
+            ddlCube.IsEnabled = ddlCube.Items.Count > 0;
         }
 
         private void PopulateCubesComboBox()
@@ -69,7 +69,7 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility.Wizards.AddDimension
 
         public bool VerifyPage()
         {
-            if (string.IsNullOrEmpty(ddlCube.SelectedValue.ToString()))
+            if (ddlCube.SelectedValue == null || string.IsNullOrEmpty(ddlCube.SelectedValue.ToString()))
             {
                 MsgBox.AddError("Please select a Cube from the list");
                 return false;

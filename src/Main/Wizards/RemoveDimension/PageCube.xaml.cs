@@ -36,8 +36,8 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility.Wizards.RemoveDimension
             {
                 PopulateCubesCombobox();
             }
-            thisWizard.SetBtnPreviousNextCancel(0, 1, 1);
-            ddlCube.IsEnabled = true;
+            thisWizard.SetBtnPreviousNextCancel(0, ddlCube.Items.Count > 0 ? 1 : 0, 1);
+            ddlCube.IsEnabled = ddlCube.Items.Count > 0;
         }
         #endregion
         #region Private Methods
