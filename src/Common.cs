@@ -64,8 +64,6 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
                 if (strCheckDimension == "")
                 {
                     XmlDocument xmlDoc = new XmlDocument();
-                    XmlNamespaceManager ns = new XmlNamespaceManager(xmlDoc.NameTable);
-                    ns.AddNamespace("xs", "http://www.w3.org/2001/XMLSchema");
                     XmlNode attNode = null, node = null, keynode = null, namenode = null, datatypenode = null, sourcenode = null, tableidnode = null, columnidnode = null;
                     XmlAttribute att = null;
 
@@ -337,10 +335,6 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
                     possibleGrain = "Asset";
                 }
 
-                //set up namespace manager so we can 
-                XmlNamespaceManager ns = new XmlNamespaceManager(mfsCubeXmlDoc.NameTable);
-                ns.AddNamespace("xs", "http://www.w3.org/2001/XMLSchema");
-
                 //add the node at Cube/Dimensions/Dimension <-- each one of these is a customizable element we'll need to add
                 //Check to see if the cube already has the dim added.
                 if (mfsCubeXmlDoc.SelectSingleNode("/Cube/Dimensions/Dimension[ID='" + dataClass.DimensionName + "']") == null)
@@ -350,7 +344,7 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
                     //first build a few nodes we'll need
                     XmlNode dimensionNode = null, iDNode = null, nameNode = null, dimensionidNode = null;
                     XmlNode attsNode = null, attNode = null, attIDNode = null;
-                    XmlNode measuregroup = null, mdimensions = null, mdimension = null, mDimNode = null, matts = null;
+                    XmlNode measuregroup = null, mdimensions = null, mDimNode = null, matts = null;
                     XmlNode mmatt = null, mmattID = null, mmtype = null, mmtableidnode = null;
                     XmlNode mmkeynode = null, mmcolumnidstingnode = null, mmksourcenode = null, mmydatatypenode = null, mmydatasizenode = null, mmkeycolumnsnode = null;
                     XmlAttribute att = null;
@@ -388,25 +382,18 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
                     measuregroup = mfsCubeXmlDoc.SelectSingleNode("/Cube/MeasureGroups");
                     foreach (XmlNode node in measuregroup.SelectNodes("MeasureGroup"))
                     {
-                        string primaryKey = "";
-                        primaryKey = node.SelectSingleNode("ID").InnerText.ToString();
-                   
                         // determine source table for measure group 
                         string strSourceTable = node.SelectSingleNode("./Measures/Measure/Source/Source/TableID").InnerText;
                         
-                        // check if this cube is based off of asset or computer for perforamce here:
-                        string strCubeDimensionID = possibleGrain;
-
-                        if(node.SelectNodes("./Dimensions/Dimension[CubeDimensionID = '" + strCubeDimensionID + "']/Attributes/Attribute[Type = 'Granularity']").Count == 0)
+                        if(node.SelectNodes("./Dimensions/Dimension[CubeDimensionID = '" + possibleGrain + "']/Attributes/Attribute[Type = 'Granularity']").Count == 0)
                         {
                             // we don't have a granularity node to pull from...
                             continue;
                         }
                         
-                        string strGranularityColumnID = node.SelectSingleNode("./Dimensions/Dimension[CubeDimensionID = '" + strCubeDimensionID + "']/Attributes/Attribute[Type = 'Granularity']/KeyColumns/KeyColumn/Source/ColumnID").InnerText;
+                        string strGranularityColumnID = node.SelectSingleNode("./Dimensions/Dimension[CubeDimensionID = '" + possibleGrain + "']/Attributes/Attribute[Type = 'Granularity']/KeyColumns/KeyColumn/Source/ColumnID").InnerText;
                         
                         mdimensions = node.SelectSingleNode("Dimensions");
-                        mdimension = null;
                         mDimNode = null;
                         mmatt = null;
                         matts = null;

@@ -84,7 +84,6 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
             }
             catch (Exception e)
             {
-                string s = "Error getting cubes map: " + e.Message;
                 Altiris.NS.Logging.EventLog.ReportException("ITAnalyticsCubeExtensionUtility Exception", e);
                 throw e;
             }
@@ -107,7 +106,6 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
             }
             catch (Exception e)
             {
-                string s = "Error getting cubes map: " + e.Message;
                 Altiris.NS.Logging.EventLog.ReportException("ITAnalyticsCubeExtensionUtility Exception", e);
                 throw e;
             }
@@ -126,7 +124,6 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
             }
             catch (Exception e)
             {
-                string s = "Error getting cubes map: " + e.Message;
                 Altiris.NS.Logging.EventLog.ReportException("ITAnalyticsCubeExtensionUtility Exception", e);
                 throw e;
             }
@@ -143,7 +140,6 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
             }
             catch (Exception e)
             {
-                string s = "Error getting cubes map: " + e.Message;
                 Altiris.NS.Logging.EventLog.ReportException("ITAnalyticsCubeExtensionUtility Exception", e);
                 throw e;
             }
@@ -163,7 +159,6 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
             }
             catch (Exception e)
             {
-                string s = "Error executing SQL: " + e.Message;
                 Altiris.NS.Logging.EventLog.ReportException("ITAnalyticsCubeExtensionUtility Exception", e);
                 throw e;
             }
@@ -215,13 +210,11 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
                 {
                     cnn.Open();
 
-                    DataSet ds = new DataSet();
-
                     AdomdRestrictionCollection restrictions = new AdomdRestrictionCollection();
                     restrictions.Add("DatabaseID", this.m_ASDatabase);
                     restrictions.Add("ObjectExpansion", "ExpandObject");
 
-                    ds = cnn.GetSchemaDataSet("DISCOVER_XML_METADATA", restrictions);
+                    DataSet ds = cnn.GetSchemaDataSet("DISCOVER_XML_METADATA", restrictions);
 
                     //Create the return dataset
                     dsValues.Tables.Add("Cubes");
@@ -305,9 +298,9 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
 
                 DataClassRow rowTransaction = new DataClassRow();
                 rowTransaction.AddColumn(new DataClassColumn("ThreadID", ThreadID.ToString()));
-                rowTransaction.AddColumn(new DataClassColumn("Type", Type.ToString()));
-                rowTransaction.AddColumn(new DataClassColumn("Target", Target.ToString()));
-                rowTransaction.AddColumn(new DataClassColumn("Description", Description.ToString()));
+                rowTransaction.AddColumn(new DataClassColumn("Type", Type));
+                rowTransaction.AddColumn(new DataClassColumn("Target", Target));
+                rowTransaction.AddColumn(new DataClassColumn("Description", Description));
 
                 Altiris.NS.Logging.EventLog.ReportInfo(Description);
                 Altiris.NS.Logging.EventLog.InsertEvent(new Guid("1aa6bee5-6a06-422e-a077-b1eb989af8cc"), rowTransaction);
