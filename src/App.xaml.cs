@@ -12,7 +12,7 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
     {
         private void App_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
-            System.Windows.Forms.MessageBox.Show("Global Exception: " + e.Exception.Message.ToString());
+            System.Windows.Forms.MessageBox.Show("Global Exception: " + e.Exception.Message);
             e.Handled = true;
         }
     }

@@ -12,7 +12,7 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility.Wizards.AddDimension
         //================================
         // Private Variables
         //================================
-        private int currentPageIndex = 0;
+        private int currentPageIndex = PageIndex.Cube;
         private DataTable _dtCubeList = null;
         private DataTable _dtCubeWithDimList = null;
         private PageCube _pageCube = null;
@@ -193,9 +193,9 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility.Wizards.AddDimension
 
         public void SetBtnPreviousNextCancel(int PreviousState, int NextState, int CancelState)
         {
-            btnPrevious.IsEnabled = PreviousState == 1 ? true : false;
-            btnNext.IsEnabled = NextState == 1 ? true : false;
-            btnCancel.IsEnabled = CancelState == 1 ? true : false;
+            btnPrevious.IsEnabled = PreviousState == 1;
+            btnNext.IsEnabled = NextState == 1;
+            btnCancel.IsEnabled = CancelState == 1;
         }
 
         public void GotoFirstPage()

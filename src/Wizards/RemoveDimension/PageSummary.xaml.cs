@@ -8,7 +8,7 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility.Wizards.RemoveDimension
     /// </summary>
     public partial class PageSummary : Page
     {
-        public Wizards.RemoveDimension.WindowWizard thisWizard = null;
+        public WindowWizard thisWizard = null;
 
         /// <summary>
         /// Generic constructor to initialize this type in xaml.
