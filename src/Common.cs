@@ -283,9 +283,9 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
         {
             get
             {
-                XmlDocument map2xmldoc = new XmlDocument();
-                map2xmldoc.LoadXml(myITAHelper.GetMap());
-                XmlNode cubedsv = map2xmldoc.SelectSingleNode(String.Format("/DependencyMap/Cubes/Cube[@ID='{0:s}']/Dependency/@DependentDsvID", this.Name));
+                XmlDocument dependencyMapXmlDoc = new XmlDocument();
+                dependencyMapXmlDoc.LoadXml(myITAHelper.GetMap());
+                XmlNode cubedsv = dependencyMapXmlDoc.SelectSingleNode(String.Format("/DependencyMap/Cubes/Cube[@ID='{0:s}']/Dependency/@DependentDsvID", this.Name));
                 if (cubedsv == null)
                 {
                     throw new Exception("Cube DSV node not found for cube " + this.Name);

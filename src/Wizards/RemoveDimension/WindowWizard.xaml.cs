@@ -137,8 +137,8 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility.Wizards.RemoveDimension
             }
             else if (currentPageIndex == 1)
             {
-                PageDimension pageDimension1 = (PageDimension)frameConfigPage.Content;
-                return pageDimension1.VerifyPage();
+                PageDimension pageDimension = (PageDimension)frameConfigPage.Content;
+                return pageDimension.VerifyPage();
             }
             else if (currentPageIndex == 2)
             {
