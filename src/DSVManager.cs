@@ -364,6 +364,11 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
                 i++;
             }
 
+            if (ht.Count == 0)
+            {
+                throw new Exception("The table " + dataClass.TableName + " was found neither in the local CMDB nor on a linked CMDB server.");
+            }
+
             string viewName = QuoteName("vITAnalytics_CMDB_UD_" + dataClass.DimensionName.Replace(" ", ""));
 
             sql = String.Format(@"

@@ -62,6 +62,19 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility.Tests
         }
 
         [Fact]
+        public void ViewStaysWhenNoCmdbHoldsTheTable()
+        {
+            string serialNumber = Jobs.DataClasses("Computer Inventory")["Serial Number"];
+            Jobs.AddDimension("Computer Inventory", serialNumber, "Serial Number");
+            standIns.Query("update Item set State = '<item><IncludeLocalCMDB>False</IncludeLocalCMDB></item>' where Guid = '051bbf59-285b-4917-856f-d05a7374a858'");
+
+            // an add of the same dimension to another cube begins so: the local CMDB is left out and there is no linked one
+            Exception e = Assert.Throws<Exception>(() => new DSV(new DataClass(new Guid(serialNumber), "Serial Number")).BuildUserDefinedDSV());
+            Assert.Contains("Inv_Serial_Number", e.Message);
+            Assert.Equal(2, standIns.Query("select * from vITAnalytics_CMDB_UD_SerialNumber").Rows.Count);
+        }
+
+        [Fact]
         public void AvailableDataClassesFollowTheCubesResourceType()
         {
             Assert.Equal(new[] { "Purchase Details" }, Jobs.DataClasses("Asset Contracts").Keys);
