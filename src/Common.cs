@@ -53,6 +53,7 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
             }
             catch
             {
+                throw;
             } 
         }
 

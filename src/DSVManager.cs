@@ -91,7 +91,7 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
                     myITAHelper.ExecXmla(strXmla);
                 }
             }
-            catch { }
+            catch { throw; }
         }
 
         public void BuildUserDefinedDSV()
