@@ -795,12 +795,14 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
                         }
                         catch
                         {
+                            throw;
                         }
 
                     }
                 }
                 catch
                 {
+                    throw;
                 }
                 return sqlRtn;
             }
