@@ -373,7 +373,7 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
                     {
                         attNode = mfsCubeXmlDoc.CreateElement("Attribute");
                         attIDNode = mfsCubeXmlDoc.CreateElement("AttributeID");
-                        attIDNode.InnerText = dataClass.DimensionName + " - " + Escaping.Escape(nrow["COLUMN_NAME"].ToString().Replace("'", ""), EscapeFor.HtmlAttribute);
+                        attIDNode.InnerText = dataClass.DimensionName + " - " + nrow["COLUMN_NAME"].ToString().Replace("'", "");
                         attNode.AppendChild(attIDNode);
                         attsNode.AppendChild(attNode);
                     }
@@ -457,7 +457,7 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
                         {
                             mmatt = mfsCubeXmlDoc.CreateElement("Attribute");
                             mmattID = mfsCubeXmlDoc.CreateElement("AttributeID");
-                            mmattID.InnerText = dataClass.DimensionName + " - " + Escaping.Escape(nrow["COLUMN_NAME"].ToString().Replace("'", ""), EscapeFor.HtmlAttribute);
+                            mmattID.InnerText = dataClass.DimensionName + " - " + nrow["COLUMN_NAME"].ToString().Replace("'", "");
                             mmatt.AppendChild(mmattID);
 
 
