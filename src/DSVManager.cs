@@ -151,7 +151,7 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
                 XmlNamespaceManager nsmgr = new XmlNamespaceManager(objXML.NameTable);
                 nsmgr.AddNamespace("xs", "http://www.w3.org/2001/XMLSchema");
 
-                if (objXML.SelectSingleNode("/DataSourceView/Schema/xs:schema/xs:element/xs:complexType/xs:choice/xs:element[@name='" + dataClass.TableName + "']", nsmgr) == null)
+                if (objXML.SelectSingleNode("/DataSourceView/Schema/xs:schema/xs:element/xs:complexType/xs:choice/xs:element[@name=" + XPathLiteral(dataClass.TableName) + "]", nsmgr) == null)
                 {
                     newElem = objXML.SelectSingleNode("/DataSourceView/Schema/xs:schema/xs:element/xs:complexType/xs:choice", nsmgr);
                     elemT = objXML.CreateElement("xs", "element", "http://www.w3.org/2001/XMLSchema");
@@ -403,6 +403,12 @@ as
             return "[" + name.Replace("]", "]]") + "]";
         }
 
+        // the name as an XPath string literal: XPath has no escape for a quote inside one
+        private static string XPathLiteral(string name)
+        {
+            return "concat('', '" + name.Replace("'", "', \"'\", '") + "')";
+        }
+
         public void RemoveNamedQuery(string dsv, string dimension, string namedQuery)
         {
             //First get the xml definition of the DSV
@@ -413,7 +419,7 @@ as
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(objXML.NameTable);
             nsmgr.AddNamespace("xs","http://www.w3.org/2001/XMLSchema");
 
-            XmlNode delNode = objXML.SelectSingleNode(String.Format("/DataSourceView/Schema/xs:schema/xs:element/xs:complexType/xs:choice/xs:element[@name='{0:s}']", namedQuery), nsmgr);
+            XmlNode delNode = objXML.SelectSingleNode(String.Format("/DataSourceView/Schema/xs:schema/xs:element/xs:complexType/xs:choice/xs:element[@name={0:s}]", XPathLiteral(namedQuery)), nsmgr);
             XmlNode parent = objXML.SelectSingleNode("/DataSourceView/Schema/xs:schema/xs:element/xs:complexType/xs:choice", nsmgr);
             parent.RemoveChild(delNode);
 
