@@ -132,6 +132,10 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility.Wizards.AddDimension
             else
             {
                 thisWizard.DataClassName = dataClassName;
+                if (thisWizard.DataClassId != dataClassId)
+                {
+                    thisWizard.DimensionName = string.Empty;
+                }
                 thisWizard.DataClassId = dataClassId;
                 return true;
             }

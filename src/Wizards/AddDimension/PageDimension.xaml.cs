@@ -26,7 +26,7 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility.Wizards.AddDimension
         #region Page Events
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
-            txtDimensionName.Text = thisWizard.DataClassName;
+            txtDimensionName.Text = string.IsNullOrEmpty(thisWizard.DimensionName) ? thisWizard.DataClassName : thisWizard.DimensionName;
             thisWizard.SetBtnPreviousNextCancel(1, 1, 1);
         }        
        
