@@ -22,6 +22,7 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
                 parentWindow.Topmost = true;
                 parentWindow.Dispatcher.Invoke(new MsgBoxDelegate(System.Windows.Forms.MessageBox.Show), DispatcherPriority.Send,
                     new object[] { msg, "IT Analytics", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation });
+                parentWindow.Topmost = false;
             }
         }
 
@@ -41,6 +42,7 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
                 parentWindow.Topmost = true;
                 parentWindow.Dispatcher.Invoke(new MsgBoxDelegate(System.Windows.Forms.MessageBox.Show), DispatcherPriority.Send,
                     new object[] { msg, "IT Analytics", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Hand });
+                parentWindow.Topmost = false;
             }
         }
 
@@ -60,6 +62,7 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
                 parentWindow.Topmost = true;
                 parentWindow.Dispatcher.Invoke(new MsgBoxDelegate(System.Windows.Forms.MessageBox.Show), DispatcherPriority.Send,
                     new object[] { msg, "IT Analytics", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk });
+                parentWindow.Topmost = false;
             }
         }
 
