@@ -67,6 +67,8 @@ namespace JaldeVex.ITAnalytics.CubeExtensionUtility
             btnRemoveDim.Background = new SolidColorBrush(Colors.LightGray);
             btnAddDim.FontWeight = FontWeights.Normal;
             btnRemoveDim.FontWeight = FontWeights.Normal;
+            selectedButton.Background = new SolidColorBrush(Colors.PaleGoldenrod);
+            selectedButton.FontWeight = FontWeights.Bold;
         }
 
         private void Init(string busyMessage)
